@@ -10,10 +10,11 @@ setup() {
   cp bin/WebsiteLauncher.exe stubs/open-workbench.ps1 "$app/"
 }
 log() { cat "$LOCALAPPDATA/QuaveTroWebsiteConnector/website-launcher-native.log"; }
-launch() { out=$(cd stubs && timeout 50 mono "$app/WebsiteLauncher.exe"); code=$?; }
+run() ( cd stubs && exec timeout 50 mono "$app/WebsiteLauncher.exe" )
+launch() { out=$(run); code=$?; }
 # Launches expecting the error dialog and closes it; dialog is yes only where xdotool found it.
 launch_refused() {
-  (cd stubs && timeout 50 mono "$app/WebsiteLauncher.exe" >/dev/null) & local pid=$!
+  run >/dev/null & local pid=$!
   timeout 30 xdotool search --sync --name Workbench key --window %1 Return 2>/dev/null && dialog=yes || dialog=no
   wait $pid; code=$?
 }
