@@ -56,12 +56,14 @@ internal static class WebsiteLauncher
             using (var process = Process.Start(psi))
             {
                 Trace("helper-started");
+                // Standard error is read while waiting, so a helper that fills the pipe doesn't block.
+                var errorRead = process.StandardError.ReadToEndAsync();
                 // A helper still running after 60 seconds counts as success and is left running.
                 if (!process.WaitForExit(60000))
                 {
                     return 0;
                 }
-                var error = process.StandardError.ReadToEnd();
+                var error = errorRead.Result;
                 Trace("helper-exit=" + process.ExitCode);
                 if (process.ExitCode != 0)
                 {

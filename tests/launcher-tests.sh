@@ -40,8 +40,8 @@ setup nohelper; rm "$app/open-workbench.ps1"; launch_refused
 refused "missing helper refused" "Run the website connection setup again."
 
 # A failed helper is reported with its standard error cut at 4000 characters, or the fixed text.
-setup stderr; echo "[Console]::Error.Write('e' * 4100); exit 3" > "$app/open-workbench.ps1"; launch_refused
-refused "standard error cut" "e\{4000\}$"
+setup stderr; echo "[Console]::Error.Write('e' * 70000); exit 3" > "$app/open-workbench.ps1"; launch_refused
+refused "standard error past the pipe buffer cut" "e\{4000\}$"
 setup silent; echo "exit 2" > "$app/open-workbench.ps1"; launch_refused
 refused "fixed text without standard error" "The workbench launcher failed."
 
